@@ -850,16 +850,14 @@ internal partial class Module
 	{
 		if (arrayPtr != null)
 		{
-			// The slot is read as a 32-bit int and widened to an address, so this helper expects
-			// the pointer stored in the caller's slot to fit in 32 bits.
-			uint stringArray = (uint)*((int*)arrayPtr);
-			if (stringArray != 0)
+			// The slot is read and cleared as a whole pointer, so addresses above 4 GB are kept.
+			IntPtr ptr = *((IntPtr*)arrayPtr);
+			if (ptr != IntPtr.Zero)
 			{
-				IntPtr ptr = new IntPtr(stringArray);
 				// Only memory from Marshal.StringToHGlobalAnsi or another HGlobal allocation may
 				// be stored in the slot, because FreeHGlobal is the matching release.
 				Marshal.FreeHGlobal(ptr);
-				*((int*) arrayPtr) = 0;
+				*((IntPtr*) arrayPtr) = IntPtr.Zero;
 			}
 		}
 	}
@@ -868,16 +866,15 @@ internal partial class Module
 	{
 		if (ptrPtr != null)
 		{
-			// The stored pointer is read as a 32-bit int, the same way FreeArrayOfStrings reads
+			// The stored pointer is read as a whole pointer, the same way FreeArrayOfStrings reads
 			// its slot.
-			uint ptrVal = (uint)*((int*) ptrPtr);
-			if (ptrVal != 0)
+			IntPtr ptr = *((IntPtr*) ptrPtr);
+			if (ptr != IntPtr.Zero)
 			{
-				IntPtr ptr = new IntPtr(ptrVal);
 				// The memory must have come from an HGlobal allocation, since FreeHGlobal is the
 				// only release used here.
 				Marshal.FreeHGlobal(ptr);
-				*((int*) ptrPtr) = 0;
+				*((IntPtr*) ptrPtr) = IntPtr.Zero;
 			}
 		}
 	}
