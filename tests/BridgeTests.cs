@@ -25,6 +25,14 @@ public unsafe class BridgeTests
 		return text;
 	}
 
+	static string[] Texts(sbyte** strings, int count)
+	{
+		string[] texts = new string[count];
+		for (int i = 0; i < count; i++)
+			texts[i] = Text(strings[i]);
+		return texts;
+	}
+
 	static int Load(string name)
 	{
 		int assembly;
@@ -296,5 +304,55 @@ public unsafe class BridgeTests
 		Assert.Equal(0, Module.CDotNetGetArrayElementType(array, &elementType, &assembly, &name));
 		Assert.Equal(new object[] {Object, true, "Samples.Sample"}, new object[] {elementType, Module.GetObject(assembly) is Reflector, Text(name)});
 		Assert.Same(GCHandle.FromIntPtr((IntPtr)samples[1]).Target, ((Samples.Sample[])GCHandle.FromIntPtr((IntPtr)array).Target)[1]);
+	}
+
+	[Fact]
+	public void GeneratesAWrapperThatCompilesUnderTheNewNames()
+	{
+		string target = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".c");
+		sbyte* oldName = S("Tests_Sample_Add"), newName = S("SampleAdd"), message, error;
+		sbyte** types = stackalloc sbyte*[] {S("Samples.Sample"), S("Samples.Color")};
+		sbyte** references, modules;
+		int count;
+		Assert.Equal(0, Module.CDotNetGenerateCode2(null, S(typeof(Samples.Sample).Assembly.Location), S(target), 0, &oldName, &newName, 1, types, 2, &references, &modules, &count, &message, &error));
+		Assert.Equal("Generated " + target + " and " + Path.ChangeExtension(target, ".h"), Text(message));
+		Assert.Contains("int SampleAdd(Tests_Sample instance, int a, int *b, char * *text, int *returnValue, void **exception);", File.ReadAllText(Path.ChangeExtension(target, ".h")));
+		Assert.DoesNotContain("Tests_Sample_Add", File.ReadAllText(target));
+		Assert.Contains("mscorlib", Texts(references, count).Select(r => r.Split(',')[0]));
+		Process gcc = Process.Start(new ProcessStartInfo("gcc", "-fsyntax-only -Wall " + target) {UseShellExecute = false});
+		gcc.WaitForExit();
+		Assert.Equal(0, gcc.ExitCode);
+
+		Assert.True(Module.CDotNetGenerateCode(S("NoSuchAssembly"), null, S(target), 0, null, null, 0, &references, &modules, &count, &message, &error) < 0);
+		Assert.Contains("NoSuchAssembly", Text(error));
+	}
+
+	[Fact]
+	public void HandsOutTheIdentifierTreeWithChildCounts()
+	{
+		sbyte** strings;
+		int* children;
+		int count;
+		Assert.Equal(0, Module.CDotNetGetIdentifiersForRedefinition2(null, S(typeof(Samples.Sample).Assembly.Location), &strings, &children, &count, 1));
+		string[] names = Texts(strings, count);
+		int sample = Array.IndexOf(names, "Tests_Sample");
+		Assert.Equal(new object[] {"Tests", typeof(Samples.Sample).Assembly.GetExportedTypes().Count(t => !t.IsGenericTypeDefinition)}, new object[] {names[0], children[0]});
+		Assert.Equal(new[] {"Tests_Sample_Create", "Tests_Sample_Create_1", "Tests_Sample_Create_2"}, names.Skip(sample + 1).Take(3));
+		Assert.Equal(names.Skip(sample + 1).TakeWhile(n => n.StartsWith("Tests_Sample_")).Count(), children[sample]);
+		Assert.Equal(0, Module.CDotNetGetIdentifiersForRedefinition(null, S(typeof(Samples.Sample).Assembly.Location), &strings, &children, &count));
+		Assert.Equal(0, children[1]);
+	}
+
+	[Fact]
+	public void FreesHandedOutMemoryAndClearsTheSlot()
+	{
+		sbyte* str = Module.ToUString("text");
+		Module.ReleaseMemory(&str);
+		Assert.True(str == null);
+		sbyte** array = (sbyte**)Module.CDotNetAllocateMemory(2 * (uint)IntPtr.Size);
+		array[0] = Module.ToUString("a");
+		Module.ReleaseMemory(array);
+		Module.FreeArrayOfStrings(&array);
+		Assert.True(array == null);
 	}
 }

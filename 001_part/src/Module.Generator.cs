@@ -90,6 +90,8 @@ internal partial class Module
 			}
 			foreach (FieldInfo field in type.GetFields(flags))
 			{
+				if (field.IsSpecialName)
+					continue;
 				AddMember(t, "Get" + field.Name, field.Name, null, field, (int)InvokeKind.FieldGet);
 				if (!field.IsInitOnly && !field.IsLiteral)
 					AddMember(t, "Set" + field.Name, field.Name, null, field, (int)InvokeKind.FieldSet);
@@ -104,7 +106,7 @@ internal partial class Module
 	/// </summary>
 	private static void WriteMember(Identifier member, string name, Dictionary<Type, string> handleTypes, StringBuilder header, StringBuilder source)
 	{
-		Func<Type, string> cType = t => handleTypes.ContainsKey(t) ? handleTypes[t] : s_cTypes[Reflector.IdOf(t)];
+		Func<Type, string> cType = t => Reflector.IdOf(t) == (uint)TypeId.Object && handleTypes.ContainsKey(t) ? handleTypes[t] : s_cTypes[Reflector.IdOf(t)];
 		bool isStatic = member.Method != null ? member.Method.IsStatic : member.Field.IsStatic;
 		List<string> declarations = new List<string>(), typeIds = new List<string>(), values = new List<string>();
 		if (member.Kind < 0 || !isStatic)
