@@ -69,6 +69,9 @@ namespace NationalInstruments.ParameterAssistant.VisaProviders
 			// GetHbitmap fails with a null reference if the resource exists but is not a Bitmap,
 			// since the "as" cast yields null.
 			IntPtr hBitmap = b.GetHbitmap();
+			// GetHbitmap made its own copy, so the Bitmap that the resource manager created for
+			// this call is freed now.
+			b.Dispose();
 			if (hBitmap == IntPtr.Zero)
 			{
 				throw new Win32Exception();

@@ -337,14 +337,13 @@ namespace NationalInstruments.ParameterAssistant.VisaProviders
 			}
 
 			/// <summary>
-			/// This returns the outer class keyword, so the per-bus help keyword passed to the
-			/// constructor is stored but not used here.
+			/// This returns the per-bus help keyword passed to the constructor.
 			/// </summary>
 			public override string HelpKeyword
 			{
 				get
 				{
-					return _HelpKeyword;
+					return _helpKeyword;
 				}
 			}
 
