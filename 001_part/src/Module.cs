@@ -125,7 +125,7 @@ internal partial class Module
 		// Any failure during unload is swallowed, so this method never throws back to native code.
 		try
 		{
-			NationalInstruments.CVI.Reflector reflector = GetReflector(true);
+			GetReflector(true);
 			// OnUnloadAppDomain is static. GetReflector(true) is still called first, so a failure
 			// to build a reflector ends the method before the unload notice is sent.
 			NationalInstruments.CVI.Reflector.OnUnloadAppDomain();
@@ -171,7 +171,7 @@ internal partial class Module
 		// After this check it is always set, to 0 on failure or to the handle on success.
 		if (assembly == null)
 		{
-			return -6576;
+			return NationalInstruments.CVI.Reflector.NullPointer;
 		}
 		
 		*assembly = 0;
@@ -185,7 +185,7 @@ internal partial class Module
 			appDomain = GetObject(s_appDomain) as AppDomain;
 			if (appDomain == null)
 			{
-				return -6599;
+				return NationalInstruments.CVI.Reflector.InvalidDomain;
 			}
 		}
 
@@ -214,7 +214,7 @@ internal partial class Module
 		NationalInstruments.CVI.Reflector reflector = GetObject(assembly) as NationalInstruments.CVI.Reflector;
 		if (reflector == null)
 		{
-			return -6577;
+			return NationalInstruments.CVI.Reflector.InvalidAssembly;
 		}
 
 		IntPtr typeNamePtr = new IntPtr(typeName);
@@ -230,7 +230,7 @@ internal partial class Module
 		NationalInstruments.CVI.Reflector reflector = GetObject(assembly) as NationalInstruments.CVI.Reflector;
 		if (reflector == null) 
 		{
-			return -6577;
+			return NationalInstruments.CVI.Reflector.InvalidAssembly;
 		}
 
 		// The instance argument is a caller buffer that receives the new object handle. Its
@@ -252,7 +252,7 @@ internal partial class Module
 		// type-name calls use -6577. Callers may test for these exact codes.
 		if (reflector == null) 
 		{
-			return -6595;
+			return NationalInstruments.CVI.Reflector.InvalidHandle;
 		}
 
 		IntPtr typeNamePtr = new IntPtr(typeName);
@@ -274,7 +274,7 @@ internal partial class Module
 		NationalInstruments.CVI.Reflector reflector = GetObject(assembly) as NationalInstruments.CVI.Reflector;
 		if (reflector == null) 
 		{
-			return -6595;
+			return NationalInstruments.CVI.Reflector.InvalidHandle;
 		}
 
 		IntPtr typeNamePtr = new IntPtr(typeName);
@@ -295,7 +295,7 @@ internal partial class Module
 		NationalInstruments.CVI.Reflector reflector = GetObject(assembly) as NationalInstruments.CVI.Reflector;
 		if (reflector == null) 
 		{
-			return -6577;
+			return NationalInstruments.CVI.Reflector.InvalidAssembly;
 		}
 
 		IntPtr namePtr = new IntPtr(name);
@@ -317,7 +317,7 @@ internal partial class Module
 		NationalInstruments.CVI.Reflector reflector = GetObject(assembly) as NationalInstruments.CVI.Reflector;
 		if (reflector == null) 
 		{
-			return -6595;
+			return NationalInstruments.CVI.Reflector.InvalidHandle;
 		}
 
 		IntPtr typeNamePtr = new IntPtr(typeName);
@@ -343,7 +343,7 @@ internal partial class Module
 		NationalInstruments.CVI.Reflector reflector = GetObject(assembly) as NationalInstruments.CVI.Reflector;
 		if (reflector == null) 
 		{
-			return -6595;
+			return NationalInstruments.CVI.Reflector.InvalidHandle;
 		}
 
 		IntPtr typeNamePtr = new IntPtr(typeName);
@@ -368,7 +368,7 @@ internal partial class Module
 		NationalInstruments.CVI.Reflector reflector = GetObject(assembly) as NationalInstruments.CVI.Reflector;
 		if (reflector == null) 
 		{
-			return -6595;
+			return NationalInstruments.CVI.Reflector.InvalidHandle;
 		}
 
 		IntPtr typeNamePtr = new IntPtr(typeName);
@@ -467,7 +467,7 @@ internal partial class Module
 		// a signed int, so they are rejected with -6563 before the call.
 		if (dimension > int.MaxValue)
 		{
-			return -6563;
+			return NationalInstruments.CVI.Reflector.InvalidArgument;
 		}
 
 		IntPtr arrayPtr = new IntPtr(array);
@@ -541,7 +541,7 @@ internal partial class Module
 		NationalInstruments.CVI.Reflector reflector = GetObject(comInteropAssembly) as NationalInstruments.CVI.Reflector;
 		if (reflector == null)
 		{
-			return -6595;
+			return NationalInstruments.CVI.Reflector.InvalidHandle;
 		}
 
 		IntPtr typeNamePtr = new IntPtr(typeName);
@@ -725,7 +725,7 @@ internal partial class Module
 		NationalInstruments.CVI.Reflector reflector = GetObject(assembly) as NationalInstruments.CVI.Reflector;
 		if (reflector == null)
 		{
-			return -6577;
+			return NationalInstruments.CVI.Reflector.InvalidAssembly;
 		}
 
 		IntPtr typeNamePtr = new IntPtr(typeName);
@@ -741,7 +741,7 @@ internal partial class Module
 		NationalInstruments.CVI.Reflector reflector = GetObject(assembly) as NationalInstruments.CVI.Reflector;
 		if (reflector == null)
 		{
-			return -6577;
+			return NationalInstruments.CVI.Reflector.InvalidAssembly;
 		}
 
 		IntPtr typeNamePtr = new IntPtr(typeName);
@@ -768,7 +768,7 @@ internal partial class Module
 
 		// Only reached when the discard threw; the error code is the same one used for invalid
 		// assembly handles.
-		return -6595;
+		return NationalInstruments.CVI.Reflector.InvalidHandle;
 	}
 
 
