@@ -35,7 +35,7 @@ namespace NationalInstruments.ParameterAssistant.VisaProviders
 			{
 				// The base name is the full type name of this class, so the .resources file must
 				// be embedded under the same namespace and class name.
-				_rm = new ResourceManager(typeof(Resources).ToString(), new Resources().GetType().Assembly);
+				_rm = new ResourceManager(typeof(Resources).ToString(), typeof(Resources).Assembly);
 			}
 		}
 		
@@ -77,8 +77,7 @@ namespace NationalInstruments.ParameterAssistant.VisaProviders
 				throw new Win32Exception();
 			}
 
-			Win32Dll.PICTDESC pictdesc;
-			pictdesc = new Win32Dll.PICTDESC();
+			Win32Dll.PICTDESC pictdesc = new Win32Dll.PICTDESC();
 			// Size of PICTDESC for a bitmap on a 32-bit process; OleCreatePictureIndirect rejects
 			// the struct if this does not match the layout it expects.
 			pictdesc.cbSizeofStruct = 20;

@@ -408,7 +408,7 @@ namespace NationalInstruments.ParameterAssistant.VisaProviders
 			private string _resource;
 
 			private string[] _resources;
-						private ResourceProviderConverter _converter;
+			private ResourceProviderConverter _converter;
 
 			protected SingleIconItemListEditor _editor;
 			private string _description;
